@@ -8,7 +8,7 @@ using SOLNOTEC.BaseClass;
 namespace SOLNOTEC.Devices
 {
     /// <summary>
-    /// Drives the serial network. It frames and unframes bytes, builds a Device entry per network
+    /// Drives the serial network. It frames and unframes bytes, builds a TekmarDevice entry per network
     /// address, and reports built devices through onAdd and onUpdate.
     /// </summary>
     public class SOLNOTECTekmar : SOLNOTECBaseActions
@@ -41,7 +41,7 @@ namespace SOLNOTEC.Devices
         /// address is seen; its device object stays null until type and attributes allow one to be
         /// built.
         /// </summary>
-        readonly Dictionary<ushort, Device> deviceLut = new Dictionary<ushort, Device>();
+        readonly Dictionary<ushort, TekmarDevice> deviceLut = new Dictionary<ushort, TekmarDevice>();
         bool online = true;
         #region Public
         public Action<byte[]> onSend;
@@ -102,15 +102,15 @@ namespace SOLNOTEC.Devices
                 onBegin?.Invoke();
                 bool changed = isCentigrade != celsius;
                 isCentigrade = celsius;
-                List<Device> devices;
+                List<TekmarDevice> devices;
                 lock (deviceLut)
                 {
                     devices = deviceLut.Values.ToList();
                 }
-                foreach (Device device in devices)
+                foreach (TekmarDevice device in devices)
                 {
-                    (device.device as TekmarThermostat)?.setCelsiusScaling(celsius);
-                    (device.device as TekmarSnowMelt)?.setCelsiusScaling(celsius);
+                    (device.device as TekmarThermostat)?.setFahrenheit(celsius);
+                    (device.device as TekmarSnowMelt)?.setFahrenheit(celsius);
                 }
                 // Converts only when the scale actually changed, so the stored value is not
                 // converted twice. The result is rounded to one decimal place.
@@ -199,7 +199,7 @@ namespace SOLNOTEC.Devices
             txQueue = null;
             lock (deviceLut)
             {
-                foreach (Device device in deviceLut.Values)
+                foreach (TekmarDevice device in deviceLut.Values)
                 {
                     device.addTimer?.Dispose();
                     device.setTimer(null);
@@ -233,9 +233,9 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke("Tekmar.startSetback()");
             // ReportingState goes out as false before the inventory. onDeviceInventory sends it as
             // true once the end-of-inventory reply arrives.
-            sendPacket(TekmarService.Network, TekmarMethod.ReportingState, false);
+            sendPacket(TekmarService.Update, TekmarMethod.ReportingState, false);
             onIntervalPolling();
-            sendPacket(TekmarService.Device, TekmarMethod.OutdoorTemp, (ushort)0);
+            sendPacket(TekmarService.Request, TekmarMethod.OutdoorTemp, (ushort)0);
         }
         void onStart()
         {
@@ -267,7 +267,7 @@ namespace SOLNOTEC.Devices
             {
                 aliveCounter++;
             }
-            sendPacket(TekmarService.Device, TekmarMethod.OutdoorTemp, (ushort)0);
+            sendPacket(TekmarService.Request, TekmarMethod.OutdoorTemp, (ushort)0);
         }
         /// <summary>
         /// Going online while already online only resets the counter. Going offline while already
@@ -289,12 +289,12 @@ namespace SOLNOTEC.Devices
             }
             bool update = online != b;
             online = b;
-            List<Device> devices;
+            List<TekmarDevice> devices;
             lock (deviceLut)
             {
                 devices = deviceLut.Values.Where(d => d.device != null).ToList();
             }
-            foreach (Device device in devices)
+            foreach (TekmarDevice device in devices)
             {
                 if (update || device.device.isAvailable != b)
                 {
@@ -325,21 +325,21 @@ namespace SOLNOTEC.Devices
             // Lets onDeviceInventory act on the end-of-list reply, address 0, only once per
             // inventory request.
             isPolling = true;
-            sendPacket(TekmarService.Device, TekmarMethod.DeviceInventory, (ushort)0);
+            sendPacket(TekmarService.Request, TekmarMethod.DeviceInventory, (ushort)0);
         }
         public void Refresh()
         {
             onConsole?.Invoke("Tekmar.Refresh()");
-            List<Device> devices;
+            List<TekmarDevice> devices;
             lock (deviceLut)
             {
                 devices = deviceLut.Values.Where(d => d.device != null).ToList();
             }
-            foreach (Device device in devices)
+            foreach (TekmarDevice device in devices)
             {
                 deviceRequest(device);
             }
-            sendPacket(TekmarService.Device, TekmarMethod.OutdoorTemp, (ushort)0);
+            sendPacket(TekmarService.Request, TekmarMethod.OutdoorTemp, (ushort)0);
         }
         /// <summary>
         /// Re-requests the full state of one built device. Unknown addresses and unbuilt entries
@@ -348,7 +348,7 @@ namespace SOLNOTEC.Devices
         internal void sendPacket(ushort address)
         {
             onConsole?.Invoke($"Tekmar.sendPacket({address})");
-            Device device;
+            TekmarDevice device;
             lock (deviceLut)
             {
                 deviceLut.TryGetValue(address, out device);
@@ -500,8 +500,8 @@ namespace SOLNOTEC.Devices
                     intervalDone = true;
                 }
                 onConsole?.Invoke($"Tekmar {packet}");
-                // Network and request-service packets do not count as proof the network is alive.
-                if (packet.Service == TekmarService.Network || packet.Service == TekmarService.Request)
+                // Update and request-service packets do not count as proof the network is alive.
+                if (packet.Service == TekmarService.Update || packet.Service == TekmarService.Request)
                 {
                     return;
                 }
@@ -537,7 +537,7 @@ namespace SOLNOTEC.Devices
                 default:
                     // The first packet from an unknown address creates its entry, which queues
                     // type, attribute and version queries.
-                    Device device = getDevice(packet.Address, true);
+                    TekmarDevice device = getDevice(packet.Address, true);
                     if (device == null)
                     {
                         break;
@@ -546,7 +546,7 @@ namespace SOLNOTEC.Devices
                     {
                     case TekmarMethod.DeviceType:
                         // Reply values start after a two-byte prefix, matching the address that
-                        // sendPacket(Device, ...) places before the arguments.
+                        // sendPacket(TekmarDevice, ...) places before the arguments.
                         onDevice(device, packet.U32(2));
                         break;
                     case TekmarMethod.DeviceAttributes:
@@ -573,14 +573,14 @@ namespace SOLNOTEC.Devices
                 onException?.Invoke($"Tekmar.parsePacket()", error);
             }
         }
-        Device getDevice(ushort address, bool create)
+        TekmarDevice getDevice(ushort address, bool create)
         {
             // Addresses 0 and 0xffff never map to a device.
             if (address == 0 || address == ushort.MaxValue)
             {
                 return null;
             }
-            Device device;
+            TekmarDevice device;
             lock (deviceLut)
             {
                 if (deviceLut.TryGetValue(address, out device))
@@ -591,7 +591,7 @@ namespace SOLNOTEC.Devices
                 {
                     return null;
                 }
-                device = new Device(address);
+                device = new TekmarDevice(address);
                 deviceLut[address] = device;
             }
             onConsole?.Invoke($"Tekmar.create Device address {address}");
@@ -607,7 +607,7 @@ namespace SOLNOTEC.Devices
             // missing type or attributes requested.
             if (address != 0)
             {
-                Device device;
+                TekmarDevice device;
                 lock (deviceLut)
                 {
                     deviceLut.TryGetValue(address, out device);
@@ -627,7 +627,7 @@ namespace SOLNOTEC.Devices
                 return;
             }
             isPolling = false;
-            sendPacket(TekmarService.Network, TekmarMethod.ReportingState, true);
+            sendPacket(TekmarService.Update, TekmarMethod.ReportingState, true);
             // onEnd fires once per Link, on the first completed inventory. reportDone is reset
             // only in Link.
             if (reportDone)
@@ -637,7 +637,7 @@ namespace SOLNOTEC.Devices
             reportDone = true;
             onEnd?.Invoke();
         }
-        void queryDevice(Device device)
+        void queryDevice(TekmarDevice device)
         {
             onConsole?.Invoke($"Tekmar.queryDevice() Address {device.address}, DeviceType {device.deviceType}, Attributes {device.attributesKnown}, IsInitialized {device.device != null}");
             if (device.device != null)
@@ -664,7 +664,7 @@ namespace SOLNOTEC.Devices
             {
                 // Moves the entry to oldAddr only when that key is free. Otherwise both entries
                 // stay as they are.
-                if (deviceLut.TryGetValue(newAddr, out Device device))
+                if (deviceLut.TryGetValue(newAddr, out TekmarDevice device))
                 {
                     if (!deviceLut.ContainsKey(oldAddr))
                     {
@@ -696,12 +696,12 @@ namespace SOLNOTEC.Devices
             {
                 return;
             }
-            List<Device> devices;
+            List<TekmarDevice> devices;
             lock (deviceLut)
             {
                 devices = deviceLut.Values.Where(l => l.device != null && l.device is TekmarSnowMelt).ToList();
             }
-            foreach (Device device in devices)
+            foreach (TekmarDevice device in devices)
             {
                 ((TekmarSnowMelt)device.device).setOutdoorTemp(hasOutdoorTemp, outdoorTemp);
                 if (device.isInitialized)
@@ -719,21 +719,21 @@ namespace SOLNOTEC.Devices
             {
                 return;
             }
-            List<Device> devices;
+            List<TekmarDevice> devices;
             lock (deviceLut)
             {
                 devices = deviceLut.Values.Where(l => l.device != null && l.device is TekmarSnowMelt d && d.MeltGroup == setpointGroup).ToList();
             }
-            foreach (Device device in devices)
+            foreach (TekmarDevice device in devices)
             {
-                ((TekmarSnowMelt)device.device).setSetpointSetback(state);
+                ((TekmarSnowMelt)device.device).handle(state);
                 if (device.isInitialized)
                 {
                     onUpdate?.Invoke(device.device);
                 }
             }
         }
-        void onDevice(Device device, uint version)
+        void onDevice(TekmarDevice device, uint version)
         {
             onConsole?.Invoke($"Tekmar.onDevice() Address {device.address}, Version {version}");
             // The first type reply wins and later ones are ignored. A type missing from Models
@@ -750,7 +750,7 @@ namespace SOLNOTEC.Devices
             }
             deviceStart(device);
         }
-        void onDevice(Device device, ushort attributes)
+        void onDevice(TekmarDevice device, ushort attributes)
         {
             onConsole?.Invoke($"Tekmar.onDevice() Address {device.address}, Attributes {attributes}");
             if (device.attributesKnown)
@@ -762,7 +762,7 @@ namespace SOLNOTEC.Devices
             device.attributes = attributes != 0xffff ? (TekmarAttributes)attributes : default(TekmarAttributes);
             deviceStart(device);
         }
-        void deviceStart(Device device)
+        void deviceStart(TekmarDevice device)
         {
             onConsole?.Invoke($"Tekmar.deviceStart() Address {device.address}, Kind {device.kind}, Attributes {device.attributesKnown}, IsInitialized {device.device != null}");
             if (device.device != null)
@@ -811,7 +811,7 @@ namespace SOLNOTEC.Devices
             // still added.
             device.setTimer(new SOLNOTECTimer(delegate () { deviceEnd(device); }, cAddSeconds, false, false));
         }
-        void deviceRequest(Device device)
+        void deviceRequest(TekmarDevice device)
         {
             onConsole?.Invoke($"Tekmar.deviceRequest() Address {device.address}");
             byte setpoint = 7;
@@ -823,7 +823,7 @@ namespace SOLNOTEC.Devices
             {
                 sendPacket(device, TekmarMethod.SlabSetpoint, setpoint, (byte)0);
                 // Sent without a device address, so this request is not tracked in pending.
-                sendPacket(TekmarService.Device, TekmarMethod.SetpointGroupEnable, melt.MeltGroup, (byte)0);
+                sendPacket(TekmarService.Request, TekmarMethod.SetpointGroupEnable, melt.MeltGroup, (byte)0);
                 return;
             }
             // Callers only pass built entries, and deviceStart builds either a snow-melt unit or a
@@ -834,19 +834,19 @@ namespace SOLNOTEC.Devices
                 sendPacket(device, TekmarMethod.SetpointDevice, setpoint, (ushort)0);
                 return;
             }
-            if (device.hasAttributes(TekmarAttributes.Heat))
+            if (device.hasAttribute(TekmarAttributes.ZoneHeat))
             {
                 sendPacket(device, TekmarMethod.HeatSetpoint, setpoint, (byte)0);
             }
-            if (device.hasAttributes(TekmarAttributes.Cool))
+            if (device.hasAttribute(TekmarAttributes.ZoneCool))
             {
                 sendPacket(device, TekmarMethod.CoolSetpoint, setpoint, (byte)0);
             }
-            if (device.hasAttributes(TekmarAttributes.Slab))
+            if (device.hasAttribute(TekmarAttributes.Slab))
             {
                 sendPacket(device, TekmarMethod.SlabSetpoint, setpoint, (byte)0);
             }
-            if (device.hasAttributes(TekmarAttributes.Fan))
+            if (device.hasAttribute(TekmarAttributes.FanPercent))
             {
                 sendPacket(device, TekmarMethod.FanPercent, setpoint, (byte)0);
             }
@@ -856,7 +856,7 @@ namespace SOLNOTEC.Devices
         /// The method is recorded as pending before the packet is queued, so a fast reply always
         /// finds it. The device address is prepended to the arguments.
         /// </summary>
-        void sendPacket(Device device, TekmarMethod method, params object[] args)
+        void sendPacket(TekmarDevice device, TekmarMethod method, params object[] args)
         {
             lock (device.pending)
             {
@@ -864,9 +864,9 @@ namespace SOLNOTEC.Devices
             }
             List<object> objects = new List<object> { device.address };
             objects.AddRange(args);
-            sendPacket(TekmarService.Device, method, objects.ToArray());
+            sendPacket(TekmarService.Request, method, objects.ToArray());
         }
-        void onPending(Device device, TekmarMethod method)
+        void onPending(TekmarDevice device, TekmarMethod method)
         {
             int count;
             lock (device.pending)
@@ -892,7 +892,7 @@ namespace SOLNOTEC.Devices
                 onUpdate?.Invoke(device.device);
             }
         }
-        void deviceEnd(Device device)
+        void deviceEnd(TekmarDevice device)
         {
             onConsole?.Invoke($"Tekmar.deviceEnd() Address {device.address}, IsInitialized {device.isInitialized}");
             // Checked and set under the pending lock so the add timer and the last reply cannot
@@ -917,7 +917,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke($"Tekmar.addDevice() {device.device}");
             onAdd?.Invoke(device.device);
         }
-        void onPending(Device device, TekmarPacket packet)
+        void onPending(TekmarDevice device, TekmarPacket packet)
         {
             onConsole?.Invoke($"Tekmar.onPending() Address {device.address}, Method {packet.Method}");
             byte setpointGroup = packet.U8(2);
@@ -938,11 +938,11 @@ namespace SOLNOTEC.Devices
             }
             if (device.device is TekmarSnowMelt melt)
             {
-                melt.onSetpointMethod(packet);
+                melt.handle(packet);
                 return;
             }
             TekmarThermostat stat = device.device as TekmarThermostat;
-            stat?.onSetpointMethod(packet);
+            stat?.handle(packet);
         }
         #endregion
     }

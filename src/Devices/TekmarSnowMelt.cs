@@ -195,7 +195,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke($"{ID} {nameof(setStart)} {MeltGroup}");
             
             // Start melt
-            driver.send(TekmarService.Other, TekmarMethod.SetpointGroupEnable, MeltGroup, (byte)0x01);
+            driver.sendPacket(TekmarService.Update, TekmarMethod.SetpointGroupEnable, MeltGroup, (byte)0x01);
         }
 
         /// <summary>
@@ -209,7 +209,8 @@ namespace SOLNOTEC.Devices
             // Reset status
             meltStatus = TekmarPacket.NA8;
             // Stop melt
-            driver.send(TekmarService.InfoDiagnosticWrite, TekmarMethod.SetpointGroupEnable, MeltGroup, (byte)0x00);
+            driver.sendPacket(TekmarService.Update, TekmarMethod.SetpointGroupEnable, MeltGroup, (byte)0x00);
+            meltGroup.value = group;
         }
 
         public override void setStop()
@@ -217,7 +218,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke($"{ID} {nameof(setStop)} {MeltGroup}");
 
             // Stop melt
-            driver.send(TekmarService.Other, TekmarMethod.SetpointGroupEnable, MeltGroup, (byte)0x00);
+            driver.sendPacket(TekmarService.Update, TekmarMethod.SetpointGroupEnable, MeltGroup, (byte)0x00);
         }
         #endregion
     }

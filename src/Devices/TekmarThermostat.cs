@@ -44,11 +44,11 @@ namespace SOLNOTEC.Devices
             hasSync = true;
             isAvailable = true;
 
-            var canHeat = device.hasAttribute(TekmarAttributes.Heat);
-            var canCool = device.hasAttribute(TekmarAttributes.Cool);
+            var canHeat = device.hasAttribute(TekmarAttributes.ZoneHeat);
+            var canCool = device.hasAttribute(TekmarAttributes.ZoneCool);
 
             // Floor sensor is visible
-            hasSlab = !isSetPoint && device.hasAttribute(TekmarAttributes.AltSlab);
+            hasSlab = !isSetPoint && device.hasAttribute(TekmarAttributes.Slab);
             // Heat/Cool operation
             isFloorOnly_ = (hasSlab && !canHeat && !canCool);
             // Whether has heat/cool or not
@@ -114,7 +114,7 @@ namespace SOLNOTEC.Devices
         public double airTemp => airTemp_;
         public bool hasAirTemp => hasAirTemp_;
         public TekmarDemand demand => demand_;
-        public bool isCalling => demand != TekmarDemand.Off;
+        public bool isCalling => demand != TekmarDemand.None;
 
 
         public ushort TekmarAddress => device.address;
@@ -337,7 +337,7 @@ namespace SOLNOTEC.Devices
             if(!Enum.TryParse(value, out TekmarMode tekmarMode)) return;
 
             currentMode = mode;
-            driver.send(TekmarService.Other, TekmarMethod.ModeSetting, device.address, (byte)tekmarMode);
+            driver.sendPacket(TekmarService.Update, TekmarMethod.ModeSetting, device.address, (byte)tekmarMode);
         }
 
         public override void sendFanCommand(string command)
@@ -354,7 +354,7 @@ namespace SOLNOTEC.Devices
             }
             currentFanMode = command;
             // SetbackNow comes before the value, as for the setpoint commands.
-            driver.send(TekmarService.Other, TekmarMethod.FanPercent, device.address, TekmarPacket.SetbackNow, fan);
+            driver.sendPacket(TekmarService.Update, TekmarMethod.FanPercent, device.address, TekmarPacket.SetbackNow, fan);
         }
 
         public override void setHeatTemp(double temp)
@@ -362,7 +362,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke($"{ID} {nameof(setHeatTemp)} {temp}");
 
             heat.value = temp;
-            driver.send(TekmarService.Other, TekmarMethod.HeatSetpoint, device.address, TekmarPacket.SetbackNow, TekmarPacket.toDegE(temp, isCentigrade));
+            driver.sendPacket(TekmarService.Update, TekmarMethod.HeatSetpoint, device.address, TekmarPacket.SetbackNow, TekmarPacket.toDegE(temp, isCentigrade));
         }
 
         public override void setCoolTemp(double temp)
@@ -370,7 +370,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke($"{ID} {nameof(setCoolTemp)} {temp}");
 
             cool.value = temp;
-            driver.send(TekmarService.Other, TekmarMethod.CoolSetpoint, device.address, TekmarPacket.SetbackNow, TekmarPacket.toDegE(temp, isCentigrade));
+            driver.sendPacket(TekmarService.Update, TekmarMethod.CoolSetpoint, device.address, TekmarPacket.SetbackNow, TekmarPacket.toDegE(temp, isCentigrade));
         }
 
         /// <summary>
@@ -396,7 +396,7 @@ namespace SOLNOTEC.Devices
             }
 
             auto.value = temp;
-            driver.send(TekmarService.Other, TekmarMethod.SetpointDevice, device.address, TekmarPacket.SetbackNow, TekmarPacket.toDegH(temp, isCentigrade));
+            driver.sendPacket(TekmarService.Update, TekmarMethod.SetpointDevice, device.address, TekmarPacket.SetbackNow, TekmarPacket.toDegH(temp, isCentigrade));
         }
 
         public override void setSlabTemp(double temp)
@@ -407,7 +407,7 @@ namespace SOLNOTEC.Devices
 
             slab.value = temp;
             slabOnTemp = temp;
-            driver.send(TekmarService.Other, TekmarMethod.SlabSetpoint, device.address, TekmarPacket.SetbackNow, TekmarPacket.toDegE(temp, isCentigrade));
+            driver.sendPacket(TekmarService.Update, TekmarMethod.SlabSetpoint, device.address, TekmarPacket.SetbackNow, TekmarPacket.toDegE(temp, isCentigrade));
         }
 
         /// <summary>
@@ -424,19 +424,19 @@ namespace SOLNOTEC.Devices
             if (isFloorOnly)
             {
                 currentMode = on ? "On" : "Off";
-                driver.send(TekmarService.Other, TekmarMethod.ModeSetting, device.address, (byte)(on ? 0x01 : 0x00));
+                driver.sendPacket(TekmarService.Update, TekmarMethod.ModeSetting, device.address, (byte)(on ? 0x01 : 0x00));
                 return;
             }
 
             var floorOn = on ? TekmarPacket.toDegE(slabOnTemp, isCentigrade) : TekmarPacket.NA8;
-            driver.send(TekmarService.Other, TekmarMethod.SlabSetpoint, device.address, TekmarPacket.SetbackNow, floorOn);
+            driver.sendPacket(TekmarService.Update, TekmarMethod.SlabSetpoint, device.address, TekmarPacket.SetbackNow, floorOn);
         }
 
         public override void sync()
         {
             onConsole?.Invoke($"{ID} {nameof(sync)}");
 
-            driver.send(device.address);
+            driver.sendPacket(device.address);
         }
 
         #endregion

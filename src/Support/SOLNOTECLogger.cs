@@ -1,0 +1,39 @@
+using System;
+
+namespace SOLNOTEC.Support
+{
+    /// <summary>
+    /// Messages logged while started reach displayMessage in order, on the queue's worker thread;
+    /// while not started they are dropped.
+    /// </summary>
+    public class SOLNOTECLogger
+    {
+        public Action<string> displayMessage;
+
+        PCQueue<string> queue;
+
+        public void Start()
+        {
+            lock (this)
+            {
+                if (queue != null) return;
+                queue = new PCQueue<string>("Logger");
+                queue.onDequeued = message => displayMessage?.Invoke(message);
+            }
+        }
+
+        public void Stop()
+        {
+            lock (this)
+            {
+                queue?.Dispose();
+                queue = null;
+            }
+        }
+
+        public void Log(string message)
+        {
+            queue?.Enqueue(message);
+        }
+    }
+}
