@@ -1,11 +1,13 @@
 // The host program's part: a stand-in tN4 network on the line, the driver wired to it, discovery,
-// one thermostat setpoint and one snow melt start.
+// one thermostat setpoint and one snow melt start. The driver's console lines show while a
+// License/debug.lic file is in the directory the example runs in.
 using System;
 using System.Linq;
 using System.Threading;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
 using SOLNOTEC.Extensions;
+using SOLNOTEC.License;
 using Stubs;
 
 var gateway = new TekmarGateway();
@@ -40,6 +42,10 @@ driver.onAdd = device => { Console.WriteLine($"added: {describe(device)}"); adde
 driver.onUpdate = device => Console.WriteLine($"update: {describe(device)}");
 driver.onEnd = () => Console.WriteLine("inventory done");
 driver.onError = message => Console.WriteLine($"error: {message}");
+
+using var debug = new SOLNOTECDebugSwitch(typeof(SOLNOTECTekmar).Assembly, "Tekmar", false);
+debug.onChanged = on => driver.setConsole(on ? debug.Log : null);
+debug.Start();
 
 driver.Link(false);
 if (!added.Wait(TimeSpan.FromSeconds(60)))
