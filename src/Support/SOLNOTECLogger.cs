@@ -10,11 +10,12 @@ namespace SOLNOTEC.Support
     {
         public Action<string> displayMessage;
 
+        readonly object key = new object();
         PCQueue<string> queue;
 
         public void Start()
         {
-            lock (this)
+            lock (key)
             {
                 if (queue != null) return;
                 queue = new PCQueue<string>("Logger");
@@ -24,7 +25,7 @@ namespace SOLNOTEC.Support
 
         public void Stop()
         {
-            lock (this)
+            lock (key)
             {
                 queue?.Dispose();
                 queue = null;
