@@ -23,7 +23,6 @@ namespace SOLNOTEC.Support
         public int backoffMaximum;
 
         readonly ManualResetEvent stopped = new ManualResetEvent(false);
-        volatile bool disposed;
 
         public void Start(int seconds)
         {
@@ -40,7 +39,7 @@ namespace SOLNOTEC.Support
         {
             ambient = captured;
             var wait = seconds;
-            while (!stopped.WaitOne(TimeSpan.FromSeconds(wait)) && !disposed)
+            while (!stopped.WaitOne(TimeSpan.FromSeconds(wait)))
             {
                 try
                 {
@@ -61,7 +60,6 @@ namespace SOLNOTEC.Support
 
         public void Dispose()
         {
-            disposed = true;
             stopped.Set();
         }
     }
