@@ -23,7 +23,7 @@ namespace SOLNOTEC.Tests
             Assert.Equal("527 Thermostat/Floor Sensor", net.thermostat(1).Model);
             Assert.True(net.thermostat(1).hasSlab);
             Assert.Equal(new[] { "Off", "On", "Cool", "Auto" }, net.thermostat(1).modes.Keys);
-            Assert.Equal("539 Thermostat", net.thermostat(2).Model);
+            Assert.Equal("537 Floor Control Thermostat", net.thermostat(2).Model);
             Assert.False(net.thermostat(2).hasSlab);
             Assert.Equal("576 Snow Melt Control", net.snowMelt.Model);
             Assert.Contains("Address 4, Device Type 12345 NOT SUPPORTED", net.errors);
@@ -55,9 +55,14 @@ namespace SOLNOTEC.Tests
             stat.setCoolTemp(75);
             stat.sendModeCommand("Turbo");
             stat.sendModeCommand("Cool");
+            // A 533, 537 or 537-15 takes 30 for Auto.
+            var fanStat = net.driver.Devices.OfType<TekmarThermostat>().Single(t => t.hasFan);
+            fanStat.sendFanCommand("Auto");
 
             Network.waitFor(() => net.sentAfter(count).Any(f => f.SequenceEqual(mode)));
             Assert.Contains(cool, net.sentAfter(count));
+            var fan = TekmarPacket.Build(TekmarService.Update, TekmarMethod.FanPercent, fanStat.TekmarAddress, TekmarPacket.SetbackNow, (byte)30);
+            Network.waitFor(() => net.sentAfter(count).Any(f => f.SequenceEqual(fan)));
             // Turbo sent nothing: the one mode frame is Cool's.
             Assert.Single(net.sentAfter(count), f => f.Take(9).SequenceEqual(mode.Take(9)));
             Network.waitFor(() => net.updates(stat) >= updates + 2);
@@ -74,9 +79,12 @@ namespace SOLNOTEC.Tests
             melt.setStop();
             Network.waitFor(() => melt.mode == SOLNOTECSnowMeltMode.idle);
 
+            var count = net.frames.Count;
             melt.setMeltGroup(2);
             Assert.Equal(2, melt.MeltGroup);
-            var count = net.frames.Count;
+            // The old group is stopped with the same service as setStop.
+            var stop = TekmarPacket.Build(TekmarService.Update, TekmarMethod.SetpointGroupEnable, (byte)1, (byte)0);
+            Network.waitFor(() => net.sentAfter(count).Any(f => f.SequenceEqual(stop)));
             melt.setStart();
             Network.waitFor(() => melt.isMelting);
             Assert.Contains(TekmarPacket.Build(TekmarService.Update, TekmarMethod.SetpointGroupEnable, (byte)2, (byte)1), net.sentAfter(count));

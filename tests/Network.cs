@@ -10,9 +10,9 @@ using Xunit;
 namespace SOLNOTEC.Tests
 {
     /// <summary>
-    /// A stand-in network of a 527 thermostat (1), a 539 thermostat (2), a 576 snow-melt zone (3)
-    /// in melt group 1 and an unlisted type without zone or slab (4), with the driver wired to it
-    /// and linked in Fahrenheit as a host does.
+    /// A stand-in network of a 527 thermostat (1), a 537 thermostat with a fan (2), a 576
+    /// snow-melt zone (3) in melt group 1 and an unlisted type without zone or slab (4), with the
+    /// driver wired to it and linked in Fahrenheit as a host does.
     /// </summary>
     public class Network : IDisposable
     {
@@ -30,7 +30,7 @@ namespace SOLNOTEC.Tests
             gateway.setValue(1, TekmarMethod.ModeSetting, (byte)TekmarMode.Heat);
             gateway.setValue(1, TekmarMethod.CurrentTemp, TekmarPacket.FtoDegH(68));
             gateway.setValue(1, TekmarMethod.HeatSetpoint, TekmarPacket.toDegE(70, false), TekmarPacket.SetbackNow);
-            gateway.addDevice(2, 99301, (ushort)TekmarAttributes.ZoneHeat, 1);
+            gateway.addDevice(2, 107201, (ushort)(TekmarAttributes.ZoneHeat | TekmarAttributes.FanPercent), 1);
             gateway.addDevice(3, 105801, 0, 1);
             gateway.setValue(3, TekmarMethod.ModeSetting, (byte)TekmarMode.Heat);
             gateway.addDevice(4, 12345, 0, 1);

@@ -104,7 +104,8 @@ namespace SOLNOTEC.Devices
 
                 // The initial guess is by model. RelativeHumidity reports can later turn this on
                 // or off.
-                hasHumidity = (device.model == "537" || device.model == "537-15");
+                var number = device.model?.Split(' ')[0];
+                hasHumidity = (number == "537" || number == "537-15");
             }
         }
 
@@ -349,8 +350,10 @@ namespace SOLNOTEC.Devices
 
             if (fan > 0)
             {
-                var fan30or100 = (Model == "533" || Model == "537" || Model == "537-15");
-                if (fan30or100) fan = 10;
+                // Model holds the full name; its number comes first.
+                var number = Model?.Split(' ')[0];
+                var fan30or100 = (number == "533" || number == "537" || number == "537-15");
+                if (fan30or100) fan = 30;
             }
             currentFanMode = command;
             // SetbackNow comes before the value, as for the setpoint commands.
