@@ -440,7 +440,7 @@ namespace SOLNOTEC.Devices
                         {
                         // The escape byte counts only inside a frame. The next byte is stored as
                         // is, even if it is a start, end or escape byte.
-                        case 0x2f:
+                        case TekmarPacket.ESC:
                             if (rxPacket.Count > 0)
                             {
                                 rxEscape = true;
@@ -448,7 +448,7 @@ namespace SOLNOTEC.Devices
                             break;
                         // The stored start byte is skipped. A frame holding only the start byte
                         // yields nothing. For example ca 01 2f 35 02 35 yields 01 35 02.
-                        case 0x35:
+                        case TekmarPacket.EOF:
                             if (rxPacket.Count > 1)
                             {
                                 packets.Add(rxPacket.Skip(1).ToArray());
@@ -458,7 +458,7 @@ namespace SOLNOTEC.Devices
                         default:
                             // An unescaped start byte restarts the frame, discarding any
                             // unfinished one. Bytes outside a frame are ignored.
-                            if (data == 0xca)
+                            if (data == TekmarPacket.SOF)
                             {
                                 rxPacket.Clear();
                                 rxPacket.Add(data);
@@ -526,7 +526,7 @@ namespace SOLNOTEC.Devices
                     break;
                 case TekmarMethod.NetworkError:
                     // Both 0 and 0xffff are treated as no error and not reported.
-                    if (packet.U16(0) != 0 && packet.U16(0) != 0xffff)
+                    if (packet.U16(0) != 0 && packet.U16(0) != TekmarPacket.NA16)
                     {
                         onError?.Invoke($"Tekmar Network Error {packet.U16(0)}");
                     }
@@ -686,7 +686,7 @@ namespace SOLNOTEC.Devices
             double _t = outdoorTemp;
             // A value of 0xffff means no outdoor reading. The previous temperature is kept but
             // flagged absent.
-            setHasOutdoorTemp(temp != 0xffff);
+            setHasOutdoorTemp(temp != TekmarPacket.NA16);
             if (hasOutdoorTemp)
             {
                 setOutdoorTemp(TekmarPacket.fromDegH(temp, isCentigrade));
@@ -715,7 +715,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke($"Tekmar.onSetbackState() SetpointGroup {setpointGroup}, State {state}");
             // State 0xff is ignored. Only snow-melt devices in the matching melt group are
             // updated.
-            if (state == 0xff)
+            if (state == TekmarPacket.NA8)
             {
                 return;
             }
@@ -759,7 +759,7 @@ namespace SOLNOTEC.Devices
             }
             device.attributesKnown = true;
             // Attributes of 0xffff are stored as none, but still count as known.
-            device.attributes = attributes != 0xffff ? (TekmarAttributes)attributes : default(TekmarAttributes);
+            device.attributes = attributes != TekmarPacket.NA16 ? (TekmarAttributes)attributes : TekmarAttributes.None;
             deviceStart(device);
         }
         void deviceStart(TekmarDevice device)
@@ -776,7 +776,7 @@ namespace SOLNOTEC.Devices
             TekmarKind kind = device.kind;
             // An unlisted type is accepted only if its attributes show zone heat, zone cool or
             // slab. It then becomes a generic set point thermostat.
-            if (kind == default(TekmarKind))
+            if (kind == TekmarKind.unknown)
             {
                 if (!device.attributesKnown)
                 {
@@ -814,14 +814,13 @@ namespace SOLNOTEC.Devices
         void deviceRequest(TekmarDevice device)
         {
             onConsole?.Invoke($"Tekmar.deviceRequest() Address {device.address}");
-            byte setpoint = 7;
             sendPacket(device, TekmarMethod.ModeSetting, (byte)0);
             sendPacket(device, TekmarMethod.ActiveDemand, (byte)0);
             sendPacket(device, TekmarMethod.CurrentTemp, (ushort)0);
             sendPacket(device, TekmarMethod.CurrentFloorTemp, (ushort)0);
             if (device.device is TekmarSnowMelt melt)
             {
-                sendPacket(device, TekmarMethod.SlabSetpoint, setpoint, (byte)0);
+                sendPacket(device, TekmarMethod.SlabSetpoint, TekmarPacket.SetbackNow, (byte)0);
                 // Sent without a device address, so this request is not tracked in pending.
                 sendPacket(TekmarService.Request, TekmarMethod.SetpointGroupEnable, melt.MeltGroup, (byte)0);
                 return;
@@ -831,24 +830,24 @@ namespace SOLNOTEC.Devices
             TekmarThermostat stat = (TekmarThermostat)device.device;
             if (stat.isSetpointControl)
             {
-                sendPacket(device, TekmarMethod.SetpointDevice, setpoint, (ushort)0);
+                sendPacket(device, TekmarMethod.SetpointDevice, TekmarPacket.SetbackNow, (ushort)0);
                 return;
             }
             if (device.hasAttribute(TekmarAttributes.ZoneHeat))
             {
-                sendPacket(device, TekmarMethod.HeatSetpoint, setpoint, (byte)0);
+                sendPacket(device, TekmarMethod.HeatSetpoint, TekmarPacket.SetbackNow, (byte)0);
             }
             if (device.hasAttribute(TekmarAttributes.ZoneCool))
             {
-                sendPacket(device, TekmarMethod.CoolSetpoint, setpoint, (byte)0);
+                sendPacket(device, TekmarMethod.CoolSetpoint, TekmarPacket.SetbackNow, (byte)0);
             }
             if (device.hasAttribute(TekmarAttributes.Slab))
             {
-                sendPacket(device, TekmarMethod.SlabSetpoint, setpoint, (byte)0);
+                sendPacket(device, TekmarMethod.SlabSetpoint, TekmarPacket.SetbackNow, (byte)0);
             }
             if (device.hasAttribute(TekmarAttributes.FanPercent))
             {
-                sendPacket(device, TekmarMethod.FanPercent, setpoint, (byte)0);
+                sendPacket(device, TekmarMethod.FanPercent, TekmarPacket.SetbackNow, (byte)0);
             }
             sendPacket(device, TekmarMethod.RelativeHumidity, (byte)0);
         }

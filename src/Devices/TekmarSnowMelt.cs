@@ -164,7 +164,7 @@ namespace SOLNOTEC.Devices
         {
             var hasStatus = meltStatus != TekmarPacket.NA8 || activeDemand!= TekmarPacket.NA8 || mode_ != TekmarMode.Unknown;
 
-            if ((byte)mode_ == 0x00)
+            if (mode_ == TekmarMode.Off)
             {
                 mode = SOLNOTECSnowMeltMode.off;
             }
