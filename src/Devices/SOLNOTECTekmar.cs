@@ -109,8 +109,8 @@ namespace SOLNOTEC.Devices
                 }
                 foreach (TekmarDevice device in devices)
                 {
-                    (device.device as TekmarThermostat)?.setFahrenheit(celsius);
-                    (device.device as TekmarSnowMelt)?.setFahrenheit(celsius);
+                    (device.device as TekmarThermostat)?.setCelsiusScaling(celsius);
+                    (device.device as TekmarSnowMelt)?.setCelsiusScaling(celsius);
                 }
                 // Converts only when the scale actually changed, so the stored value is not
                 // converted twice. The result is rounded to one decimal place.

@@ -127,15 +127,15 @@ namespace SOLNOTEC.Devices
         /// passing false converts to Fahrenheit. Nothing happens when the zone is already in the
         /// requested unit.
         /// </summary>
-        internal void setFahrenheit(bool fahrenheit)
+        internal void setCelsiusScaling(bool celsius)
         {
-            onConsole?.Invoke($"{ID} {nameof(setFahrenheit)} = {fahrenheit}");
-            if (useFahrenheit == !fahrenheit) return;
+            onConsole?.Invoke($"{ID} {nameof(setCelsiusScaling)} = {celsius}");
+            if (useFahrenheit == !celsius) return;
 
             // Adjust and cache the current values
-            System.Func<double, double> convert = value => fahrenheit ? TekmarPacket.FtoC(value) : TekmarPacket.CtoF(value);
+            System.Func<double, double> convert = value => celsius ? TekmarPacket.FtoC(value) : TekmarPacket.CtoF(value);
             // Re-init other values
-            useFahrenheit = !fahrenheit;
+            useFahrenheit = !celsius;
 
             // Convert temperatures
             slabTemp = convert(slabTemp);

@@ -140,22 +140,22 @@ namespace SOLNOTEC.Devices
         #region Internal inbound
 
         /// <summary>
-        /// Passing true switches to Celsius (isCentigrade = fahrenheit) and converts F -&gt; C. The
+        /// Passing true switches to Celsius and converts F -&gt; C. The
         /// setpoints are converted before setRanges resets them and restored afterwards. Restored
         /// values are not snapped to the step, e.g. 70 °F -&gt; 21.11 °C.
         /// </summary>
-        internal void setFahrenheit(bool fahrenheit)
+        internal void setCelsiusScaling(bool celsius)
         {
-            onConsole?.Invoke($"{ID} {nameof(setFahrenheit)} = {fahrenheit}");
-            if (isCentigrade == fahrenheit)
+            onConsole?.Invoke($"{ID} {nameof(setCelsiusScaling)} = {celsius}");
+            if (isCentigrade == celsius)
                 return;
 
             // Adjust and cache the current values
-            System.Func<double, double> convert = value => fahrenheit ? TekmarPacket.FtoC(value) : TekmarPacket.CtoF(value);
+            System.Func<double, double> convert = value => celsius ? TekmarPacket.FtoC(value) : TekmarPacket.CtoF(value);
             var oldValues = new double[] { convert(heat.value), convert(cool.value), convert(slab.value), convert(auto.value) };
 
-            // Re-init rakes and adjust values
-            isCentigrade = fahrenheit;
+            // Re-init ranges and adjust values
+            isCentigrade = celsius;
             setRanges(heat, 40, 95);
             setRanges(cool, 50, 100);
             setRanges(slab, 40, 122);
