@@ -122,12 +122,12 @@ namespace SOLNOTEC.Devices
                 rxQueue.onDequeued += parseBytes;
                 txQueue = new PCQueue<byte[]>("Tekmar Tx", ThreadPriority.Normal, 500);
                 txQueue.onDequeued += sendPacket;
-                // Must be set before startSetback, because sendPacket drops everything while
+                // Must be set before sendStartSequence, because sendPacket drops everything while
                 // unlinked or while txQueue is null.
                 isLinked = true;
                 intervalDone = false;
                 reportDone = false;
-                startSetback();
+                sendStartSequence();
                 // onStart repeats the start sequence until an inventory response sets
                 // intervalDone, then disposes this timer.
                 startTimer = new SOLNOTECTimer(onStart, cStartSeconds, true, false);
@@ -228,9 +228,9 @@ namespace SOLNOTEC.Devices
                 rxPacket.Clear();
             }
         }
-        void startSetback()
+        void sendStartSequence()
         {
-            onConsole?.Invoke("Tekmar.startSetback()");
+            onConsole?.Invoke("Tekmar.sendStartSequence()");
             // ReportingState goes out as false before the inventory. onDeviceInventory sends it as
             // true once the end-of-inventory reply arrives.
             sendPacket(TekmarService.Update, TekmarMethod.ReportingState, false);
@@ -246,7 +246,7 @@ namespace SOLNOTEC.Devices
                 startTimer = null;
                 return;
             }
-            startSetback();
+            sendStartSequence();
         }
         /// <summary>
         /// The OutdoorTemp request doubles as the heartbeat. A reply to it resets aliveCounter
@@ -532,7 +532,7 @@ namespace SOLNOTEC.Devices
                     }
                     break;
                 case TekmarMethod.SetpointGroupEnable:
-                    onSetbackState(packet.U8(0), packet.U8(1));
+                    onSetpointGroupEnable(packet.U8(0), packet.U8(1));
                     break;
                 default:
                     // The first packet from an unknown address creates its entry, which queues
@@ -682,8 +682,8 @@ namespace SOLNOTEC.Devices
         void onGetOutdoorTemp(ushort temp)
         {
             onConsole?.Invoke($"Tekmar.onGetOutdoorTemp({temp})");
-            bool _b = hasOutdoorTemp;
-            double _t = outdoorTemp;
+            bool hadOutdoorTemp = hasOutdoorTemp;
+            double oldOutdoorTemp = outdoorTemp;
             // A value of 0xffff means no outdoor reading. The previous temperature is kept but
             // flagged absent.
             setHasOutdoorTemp(temp != TekmarPacket.NA16);
@@ -692,7 +692,7 @@ namespace SOLNOTEC.Devices
                 setOutdoorTemp(TekmarPacket.fromDegH(temp, isCentigrade));
             }
             // Snow-melt devices are updated only when presence or value changed.
-            if (_b == hasOutdoorTemp && _t == outdoorTemp)
+            if (hadOutdoorTemp == hasOutdoorTemp && oldOutdoorTemp == outdoorTemp)
             {
                 return;
             }
@@ -710,9 +710,9 @@ namespace SOLNOTEC.Devices
                 }
             }
         }
-        void onSetbackState(byte setpointGroup, byte state)
+        void onSetpointGroupEnable(byte setpointGroup, byte state)
         {
-            onConsole?.Invoke($"Tekmar.onSetbackState() SetpointGroup {setpointGroup}, State {state}");
+            onConsole?.Invoke($"Tekmar.onSetpointGroupEnable() SetpointGroup {setpointGroup}, State {state}");
             // State 0xff is ignored. Only snow-melt devices in the matching melt group are
             // updated.
             if (state == TekmarPacket.NA8)
@@ -733,17 +733,17 @@ namespace SOLNOTEC.Devices
                 }
             }
         }
-        void onDevice(TekmarDevice device, uint version)
+        void onDevice(TekmarDevice device, uint deviceType)
         {
-            onConsole?.Invoke($"Tekmar.onDevice() Address {device.address}, Version {version}");
+            onConsole?.Invoke($"Tekmar.onDevice() Address {device.address}, DeviceType {deviceType}");
             // The first type reply wins and later ones are ignored. A type missing from Models
             // leaves kind at its default, to be resolved from attributes.
             if (device.deviceType != uint.MaxValue)
             {
                 return;
             }
-            device.deviceType = version;
-            if (TekmarPacket.Models.TryGetValue(version, out KeyValuePair<TekmarKind, string> pair))
+            device.deviceType = deviceType;
+            if (TekmarPacket.Models.TryGetValue(deviceType, out KeyValuePair<TekmarKind, string> pair))
             {
                 device.kind = pair.Key;
                 device.model = pair.Value;
@@ -909,9 +909,9 @@ namespace SOLNOTEC.Devices
             device.device.isInitialized = true;
             // Snow-melt units get the current outdoor reading before onAdd, since changes made
             // before they were built skipped them.
-            if (device.device is TekmarSnowMelt)
+            if (device.device is TekmarSnowMelt melt)
             {
-                ((TekmarSnowMelt)device.device).setOutdoorTemp(hasOutdoorTemp, outdoorTemp);
+                melt.setOutdoorTemp(hasOutdoorTemp, outdoorTemp);
             }
             onConsole?.Invoke($"Tekmar.addDevice() {device.device}");
             onAdd?.Invoke(device.device);
@@ -940,8 +940,7 @@ namespace SOLNOTEC.Devices
                 melt.handle(packet);
                 return;
             }
-            TekmarThermostat stat = device.device as TekmarThermostat;
-            stat?.handle(packet);
+            (device.device as TekmarThermostat)?.handle(packet);
         }
         #endregion
     }
