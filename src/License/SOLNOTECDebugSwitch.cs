@@ -22,11 +22,11 @@ namespace SOLNOTEC.License
 
         readonly object key = new object();
 
-        Assembly asem;
+        Assembly assembly;
         string module;
         bool justOn;
 
-        SOLNOTECFileFlag fs1, fs2;
+        SOLNOTECFileFlag driverFlag, debugFlag;
         SOLNOTECPolling poll;
         bool hasAlsoOn;
         bool disposed;
@@ -37,7 +37,7 @@ namespace SOLNOTEC.License
         /// </summary>
         public SOLNOTECDebugSwitch(Assembly assembly, string module, bool atStart)
         {
-            this.asem = assembly;
+            this.assembly = assembly;
             this.module = module;
             this.justOn = atStart;
 
@@ -54,8 +54,8 @@ namespace SOLNOTEC.License
             disposed = true;
 
             poll?.Dispose();
-            fs1?.Dispose();
-            fs2?.Dispose();
+            driverFlag?.Dispose();
+            debugFlag?.Dispose();
 
             Logger?.Stop();
         }
@@ -63,8 +63,8 @@ namespace SOLNOTEC.License
         public void Start()
         {
             // Read the driver version resource
-            var driver = asem.GetName().Name;
-            driverVersion = SOLNOTECLicenseFiles.driverVersion(asem);
+            var driver = assembly.GetName().Name;
+            driverVersion = SOLNOTECLicenseFiles.driverVersion(assembly);
             // An empty version resource falls back to the default.
             if(driverVersion == string.Empty) { driverVersion = "v1.0.0"; }
 
@@ -73,9 +73,9 @@ namespace SOLNOTEC.License
 
 
             // Watch for a .lic file for driver or "debug.lic"
-            fs1 = new SOLNOTECFileFlag("License", driver);
-            fs2 = new SOLNOTECFileFlag("License", "debug");
-            foreach(var f in new SOLNOTECFileFlag[] { fs1, fs2 })
+            driverFlag = new SOLNOTECFileFlag("License", driver);
+            debugFlag = new SOLNOTECFileFlag("License", "debug");
+            foreach(var f in new SOLNOTECFileFlag[] { driverFlag, debugFlag })
             {
                 f.onException = this.handle;
                 f.onChanged = this.handle;
@@ -131,7 +131,7 @@ namespace SOLNOTEC.License
             bool on;
             lock (key)
             {
-                on = (justOn || hasAlsoOn || (fs1?.isSet ?? false) || (fs2?.isSet ?? false));
+                on = (justOn || hasAlsoOn || (driverFlag?.isSet ?? false) || (debugFlag?.isSet ?? false));
                 if (on == isOn) return;
 
                 CrestronConsole.PrintLine($"{module} {driverVersion} turning debug {(on ? "on" : "off")}");

@@ -13,7 +13,7 @@ namespace SOLNOTEC.Support
         /// Captured on the constructing thread so that Pump can set the same value on the worker
         /// thread.
         /// </summary>
-        private readonly object _lock = SOLNOTECPolling.ambient;
+        private readonly object _ambient = SOLNOTECPolling.ambient;
 
         public PCQueue(string name, ThreadPriority priority = ThreadPriority.Normal, int max = 100)
         {
@@ -118,7 +118,7 @@ namespace SOLNOTEC.Support
         private void Pump()
         {
             onConsole?.Invoke("PCQueue " + Name + ": starting");
-            SOLNOTECPolling.ambient = _lock;
+            SOLNOTECPolling.ambient = _ambient;
             try
             {
                 foreach (T item in _queue.GetConsumingEnumerable())
