@@ -10,9 +10,9 @@ namespace SOLNOTEC.SDK.Device
         /// Builds an interlock list so that Current and setMode find the type they cast to; any
         /// other list leaves Current empty and setMode doing nothing.
         /// </summary>
-        protected override SDK.Extension.CPLLCSDKExtensionUIButtonList newList(string item, int number)
+        protected override CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            onConsole?.Invoke($"{base.Name}/{item}/{number}");
+            onConsole?.Invoke($"{Name}/{item}/{number}");
             return new CPLLCSDKExtensionUIListInterlock(owner, device.coverType, 100, item, number);
         }
         /// <summary>
