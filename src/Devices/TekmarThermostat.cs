@@ -104,8 +104,7 @@ namespace SOLNOTEC.Devices
 
                 // The initial guess is by model. RelativeHumidity reports can later turn this on
                 // or off.
-                var number = device.model?.Split(' ')[0];
-                hasHumidity = (number == "537" || number == "537-15");
+                hasHumidity = (modelNumber == "537" || modelNumber == "537-15");
             }
         }
 
@@ -119,6 +118,11 @@ namespace SOLNOTEC.Devices
 
 
         public ushort TekmarAddress => device.address;
+
+        /// <summary>
+        /// Model holds the full name; its number comes first.
+        /// </summary>
+        string modelNumber => Model?.Split(' ')[0];
 
         public override string ToString()
         {
@@ -350,9 +354,7 @@ namespace SOLNOTEC.Devices
 
             if (fan > 0)
             {
-                // Model holds the full name; its number comes first.
-                var number = Model?.Split(' ')[0];
-                var fan30or100 = (number == "533" || number == "537" || number == "537-15");
+                var fan30or100 = (modelNumber == "533" || modelNumber == "537" || modelNumber == "537-15");
                 if (fan30or100) fan = 30;
             }
             currentFanMode = command;
